@@ -195,6 +195,52 @@ public sealed class PdfDocument : IDisposable
 		}
 	}
 
+	/// <summary>A full copy of the document as it stands, edits included.</summary>
+	public unsafe byte[] Save()
+	{
+		using (Pdfium.Gate.EnterScope())
+		{
+			ObjectDisposedException.ThrowIf(doc == 0, this);
+			saving = new MemoryStream();
+			try
+			{
+				var write = new Native.FileWrite { Version = 1, WriteBlock = &WriteBlock };
+				if (Native.FPDF_SaveAsCopy(doc, &write, Native.SaveNoIncremental) == 0)
+				{
+					throw new IOException("PDFium could not save the document.");
+				}
+				return saving.ToArray();
+			}
+			finally
+			{
+				saving = null;
+			}
+		}
+	}
+
+	/// <summary>
+	/// The file's permanent identifier from its trailer, or null when it has none.
+	/// </summary>
+	public unsafe byte[]? FileIdentifier()
+	{
+		using (Pdfium.Gate.EnterScope())
+		{
+			ObjectDisposedException.ThrowIf(doc == 0, this);
+			// The length PDFium reports counts a NUL terminator after the bytes.
+			var length = Native.FPDF_GetFileIdentifier(doc, 0, null, 0);
+			if (length <= 1)
+			{
+				return null;
+			}
+			var buffer = new byte[length];
+			fixed (byte* b = buffer)
+			{
+				Native.FPDF_GetFileIdentifier(doc, 0, b, length);
+			}
+			return buffer[..^1];
+		}
+	}
+
 	// PDFium calls this from whichever thread is saving; we are inside a
 	// lock scope on that thread, so a single static sink is safe.
 	[UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvCdecl)])]
