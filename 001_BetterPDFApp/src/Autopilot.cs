@@ -15,6 +15,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using BetterPDF.Core;
 using BetterPDF.Engine;
+using Point = System.Windows.Point;
 
 namespace BetterPDF.App;
 

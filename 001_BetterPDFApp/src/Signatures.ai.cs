@@ -1,8 +1,9 @@
 /*
- * Reads the service key from the environment or assembly metadata, pulls the first inline picture
- * out of a service reply, and turns pictures into signature images. Cut converts a sheet to
- * Pbgra32, builds a luminance map, and gets rule lines and cells from SignatureGrid.Find. It
- * paints over those lines with nearby pixels, then copies each cell out for Signatures.Extract.
+ * Reads the service key from the environment or assembly metadata, asks the image service for a
+ * sheet and keeps it, pulls the first inline picture out of a service reply, and turns pictures
+ * into signature images. Cut converts a sheet to Pbgra32, builds a luminance map, and gets rule
+ * lines and cells from SignatureGrid.Find. It paints over those lines with nearby pixels, then
+ * copies each cell out for Signatures.Extract.
  * FakeGrid draws a sheet with the same three-by-two layout when no picture is generated.
  */
 using System;
@@ -43,6 +44,49 @@ public static partial class SignatureAiPictures
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(60) };
 
     public static string Dir => Path.Combine(Storage.Home, "ai-signatures");
+
+    /// <summary>
+    /// Asks the image model for a sheet of six signatures of the name, keeps it in Dir and returns
+    /// it; a sheet kept for the same name and round is returned without asking again.
+    /// </summary>
+    public static async Task<BitmapSource> Fetch(string name, int round)
+    {
+        string kept = Path.Combine(Dir, Core.SignatureAi.KeptName(name, round));
+        if (File.Exists(kept) && Decode(File.ReadAllBytes(kept)) is { } before) return before;
+        string key = Key ?? throw new Failure("AI signatures are not set up: this copy has no key for the image service.");
+        byte[] body = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            contents = new[] { new { parts = new[] { new { text = Core.SignatureAi.Prompt(name, round) } } } },
+            generationConfig = new { responseModalities = new[] { "IMAGE" } },
+        });
+        using var request = new HttpRequestMessage(HttpMethod.Post,
+            $"https://generativelanguage.googleapis.com/v1beta/models/{Core.SignatureAi.Model}:generateContent")
+            { Content = new ByteArrayContent(body) };
+        request.Content.Headers.ContentType = new("application/json");
+        request.Headers.Add("x-goog-api-key", key);
+        byte[] reply;
+        try
+        {
+            using HttpResponseMessage response = await http.SendAsync(request);
+            if (!response.IsSuccessStatusCode)
+                throw new Failure($"The image service refused the request ({(int)response.StatusCode} {response.ReasonPhrase}).");
+            reply = await response.Content.ReadAsByteArrayAsync();
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            throw new Failure("The image service could not be reached: " + e.Message);
+        }
+        byte[] data = ImageData(reply) ?? throw new Failure("The image service sent no picture back.");
+        BitmapSource sheet = Decode(data) ?? throw new Failure("The picture the image service sent can't be read.");
+        try
+        {
+            Directory.CreateDirectory(Dir);
+            File.WriteAllBytes(kept, data);
+            Prune();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Write("ai: not kept: " + e.Message); }
+        return sheet;
+    }
 
     // The generated picture inside the reply, as raw bytes. null means there is
     // none.

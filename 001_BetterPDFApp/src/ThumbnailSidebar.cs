@@ -21,6 +21,7 @@ using System.Windows.Media.Imaging;
 using BetterPDF.Core;
 using BetterPDF.Engine;
 using Rect = System.Windows.Rect;
+using Point = System.Windows.Point;
 
 // The page strip at the edge of the window.
 //
