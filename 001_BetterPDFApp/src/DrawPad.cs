@@ -150,6 +150,5 @@ public sealed class DrawPad : FrameworkElement
     {
         ReleaseStylusCapture();
         Up();
-        e.Handled = true;
     }
 }
