@@ -80,11 +80,11 @@ public class CoreTests
     {
         var index = new TextIndex(500);
         var page = string.Concat(Enumerable.Repeat("Quarterly report of the year. ", 70));
-        for (int p = 0; p < 500; p++) index.Set(p, page);
+        for (int p = 0; p < 500; p++) index.Set(p, p == 499 ? page + "zebra" : page);
         index.Search("warm", 100);
+        // The one hit is at the end of the last page, so the whole text is scanned.
         var clock = Stopwatch.StartNew();
-        var hits = index.Search("YEAR.", 1000);
-        Assert.Equal(1000, hits.Count);
+        Assert.Equal([new TextMatch(499, page.Length, 5)], index.Search("ZEBRA", 1000));
         Assert.True(clock.ElapsedMilliseconds < 50, $"{clock.ElapsedMilliseconds} ms");
     }
 
