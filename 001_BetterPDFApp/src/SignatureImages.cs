@@ -40,17 +40,7 @@ public static class SignatureImages
 
     public static void Remove(string path) => File.Delete(path);
 
-    public static BitmapSource? Decode(byte[]? data)
-    {
-        if (data is null) return null;
-        try
-        {
-            var frame = BitmapFrame.Create(new MemoryStream(data), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            frame.Freeze();
-            return frame;
-        }
-        catch (Exception e) when (e is NotSupportedException or FileFormatException or ArgumentException or IOException) { return null; }
-    }
+    public static BitmapSource? Decode(byte[]? data) => data is null ? null : SignatureAiPictures.Decode(data);
 
     public static byte[] Png(BitmapSource image)
     {

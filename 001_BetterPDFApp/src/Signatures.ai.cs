@@ -112,7 +112,7 @@ public static partial class SignatureAiPictures
     /// OnLoad reads the whole stream at once, and freezing lets the frame be used from other
     /// threads. Unreadable data gives null.
     /// </summary>
-    private static BitmapSource Decode(byte[] data) { try { BitmapFrame frame =
+    internal static BitmapSource Decode(byte[] data) { try { BitmapFrame frame =
         BitmapFrame.Create(new MemoryStream(data),
             BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad); frame.Freeze();
         return frame; } catch (Exception ex) when (ex is NotSupportedException or FileFormatException or ArgumentException) { return null; } }

@@ -129,7 +129,7 @@ public static class Updates
             : new SimpleFileSource(new DirectoryInfo(over));
     }
 
-    static Velopack.UpdateManager? Manager()
+    internal static Velopack.UpdateManager? Manager()
     {
         // The lock keeps timer threads and the UI thread from building two managers at once.
         using (gate.EnterScope())

@@ -12,12 +12,7 @@ public static class Version
     {
         get
         {
-            try
-            {
-                var mgr = new Velopack.UpdateManager(Updates.FeedUrl);
-                if (mgr.IsInstalled && mgr.CurrentVersion is { } v) return "version " + v;
-            }
-            catch (Exception e) { Log.Write("version: " + e.GetType().Name + ": " + e.Message); }
+            if (Updates.Manager() is { IsInstalled: true, CurrentVersion: { } v }) return "version " + v;
             var asm = typeof(Version).Assembly;
             return "version " + (asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                                  ?? asm.GetName().Version?.ToString()) + " (not installed)";
