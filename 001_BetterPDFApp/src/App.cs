@@ -1,8 +1,8 @@
 /*
- * The start. Main runs Velopack's install hooks, then the one MainWindow. Once it is shown, it puts
- * back what an update's restart saved (--relaunch), opens every PDF path given, starts the update
- * checks, and with --autopilot runs the self-check and exits with its code. Leaving the app lets a
- * downloaded update go in.
+ * The start. Main runs Velopack's install hooks, makes the one MainWindow and starts the update
+ * checks before it shows. Once it is shown, it puts back what an update's restart saved
+ * (--relaunch), opens every PDF path given, and with --autopilot runs the self-check and exits with
+ * its code. Leaving the app lets a downloaded update go in.
  */
 using System.Windows;
 using Velopack;
@@ -30,9 +30,10 @@ public sealed class App : Application
                 if (Valued.Contains(args[i])) i++;
                 else if (!args[i].StartsWith("--")) w.Open(args[i]);
             }
-            Updates.Start();
             if (Flag("--autopilot") is { } folder) app.Shutdown(await Autopilot.Run(w, folder, Flag("--file")));
         };
+        // Started before the window shows, so its first Activated clears the away seed.
+        Updates.Start();
         return app.Run(w);
     }
 }

@@ -346,7 +346,7 @@ public static class Autopilot
         // The next Sign opens on the signature itself, not on an empty canvas.
         var again = new SignatureDialog { Owner = w };
         // The dialog is checked straight after construction, without being shown.
-        say(again.Current == SignatureDialog.Mode.Draw && again.Shown.Count == 1,
+        say(again.Current == SignatureDialog.Mode.Saved && again.Shown.Count == 1,
             $"the next time, the window opens on the saved signature");
         again.Close();
 
