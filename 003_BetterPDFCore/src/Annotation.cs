@@ -377,8 +377,9 @@ public sealed class Annotation
     /// <summary>Null for anything that is not a complete mark of a known kind.</summary>
     public static Annotation? Read(JsonElement e)
     {
-        // A required key that is missing or has the wrong type throws, and the filter below turns
-        // those exceptions into null. The store then keeps that entry as raw JSON.
+        // A required key that is missing or has the wrong type, or a point, rect or size array
+        // that is too short, throws, and the filter below turns those exceptions into null. The
+        // store then keeps that entry as raw JSON.
         try
         {
             if (e.ValueKind != JsonValueKind.Object) return null;
@@ -413,7 +414,8 @@ public sealed class Annotation
             return a;
         }
         catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException
-                                       or FormatException or OverflowException or ArgumentException)
+                                       or FormatException or OverflowException or ArgumentException
+                                       or IndexOutOfRangeException)
         {
             return null;
         }

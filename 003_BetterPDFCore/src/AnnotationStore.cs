@@ -191,8 +191,9 @@ public sealed class AnnotationStore
         // the whole annotation set.
         try
         {
-            // Creates the folder if needed, so a first save into a new location succeeds.
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
+            // Creates the folder if needed, so a first save into a new location succeeds. The full
+            // path gives a bare file name the working folder.
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
             string temp = Path + ".tmp";
             File.WriteAllBytes(temp, Encode());
             File.Move(temp, Path, overwrite: true);

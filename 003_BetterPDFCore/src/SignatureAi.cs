@@ -2,7 +2,8 @@
  * Builds the text that asks the image model for six signatures of a name, and the file name a
  * generated sheet is stored under. Prompt cleans and shortens the name, then places it in a fixed
  * description of a 3 by 2 grid, which matches the default columns and rows of SignatureGrid.Find.
- * KeptName hashes the model, the round and the name, so each combination gets its own name.
+ * KeptName hashes the prompt version, the model, the round and the name, so each combination gets
+ * its own name.
  */
 using System.Globalization;
 using System.Security.Cryptography;
@@ -58,7 +59,7 @@ public static class SignatureAi
     // the name.
     public static string KeptName(string name, int round)
     {
-        var key = SHA256.HashData(Encoding.UTF8.GetBytes($"1\n{Model}\n{round}\n{name}"));
+        var key = SHA256.HashData(Encoding.UTF8.GetBytes($"{PromptVersion}\n{Model}\n{round}\n{name}"));
         // Only the first 12 of the 32 hash bytes are kept, which gives 24 lower-case hex
         // characters before the suffix.
         return Convert.ToHexStringLower(key[..12]) + ".img";

@@ -23,7 +23,10 @@ public class CoreTests
         };
         var plain = new Annotation { Page = 0, Kind = MarkKind.Highlight, Created = 7 };
         var raw = JsonNode.Parse("{\"kind\":\"future\",\"x\":[1,2.5,\"a\"]}")!;
-        File.WriteAllBytes(path, Annotation.Encode([plain, ink], [raw]));
+        // A point holding one number is kept as a raw entry rather than failing the load.
+        var shortPoint = JsonNode.Parse(Annotation.Encode([new Annotation { Point = new Point(1, 2) }]))![0]!;
+        shortPoint["point"]!.AsArray().RemoveAt(1);
+        File.WriteAllBytes(path, Annotation.Encode([plain, ink], [raw, shortPoint]));
 
         var store = new AnnotationStore(path);
         Assert.Equal(2, store.Count);
@@ -39,6 +42,11 @@ public class CoreTests
         // The unknown entry is written back as it was read.
         Assert.Equal(File.ReadAllBytes(path), store.Encode());
         File.Delete(path);
+        // A bare file name saves beside the working folder.
+        var bare = $"marks-{Guid.NewGuid()}.json";
+        new AnnotationStore(bare).Add(plain);
+        Assert.True(File.Exists(bare));
+        File.Delete(bare);
     }
 
     [Fact]
