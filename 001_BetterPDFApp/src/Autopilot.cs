@@ -94,9 +94,9 @@ public static class Autopilot
             // Triples whatever zoom the open left, so 100% becomes 300%.
             w.Pages.ZoomTo(w.Pages.Zoom * 3);
             var zoomSettled = await Settled(w, 10000);
-            // 140 ms is taken off before the comparison: 520 ms elapsed reports 380 and passes,
-            // while 540 reports 400 and fails, since the test is strictly below 400.
-            var sharpMs = clock.ElapsedMilliseconds - 140;
+            // The settle delay is part of the user's wait, so it counts: 400 ms elapsed fails, since
+            // the test is strictly below 400.
+            var sharpMs = clock.ElapsedMilliseconds;
             Step(zoomSettled && sharpMs < SharpBudgetMs,
                  $"sharp {sharpMs} ms after a 3x zoom (budget {SharpBudgetMs} ms), " +
                  $"zoom {w.Pages.Zoom * 100:0}%");

@@ -110,7 +110,7 @@ public sealed partial class MainWindow
             ps);
     }
 
-    /// <summary>Copies of the pages in place, each right after its own, with the markup on them.</summary>
+    /// <summary>Copies of the pages, together right after the last of them, with the markup on them.</summary>
     bool Duplicate(DocumentTab t, List<int> ps)
     {
         int total = t.Document!.PageCount;

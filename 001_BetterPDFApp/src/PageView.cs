@@ -180,7 +180,9 @@ public sealed class PageView : FrameworkElement
         currentHit = null;
         Layout = new PageLayout(doc.PageSizes, Layout.Columns, Gap, PageMargin);
         worker = new RenderWorker(doc);
-        worker.Done += (key, bmp, ms) => Dispatcher.BeginInvoke(() => Arrived(key, bmp, ms));
+        // Results still queued for a document that has since been replaced or closed are dropped,
+        // so they never land under the new document's page indexes.
+        worker.Done += (key, bmp, ms) => Dispatcher.BeginInvoke(() => { if (ReferenceEquals(Document, doc)) Arrived(key, bmp, ms); });
         offX = offY = 0;
         settledQ = -1;
         // Fits now if the view already has a width; otherwise the fit is deferred to Loaded.

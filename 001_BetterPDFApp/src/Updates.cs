@@ -229,9 +229,14 @@ public static class Updates
     // Finds an update, downloads it, and says so.
     public static async Task<string?> CheckAsync(Action<string>? error = null)
     {
-        // A caller arriving during a running check gets the last downloaded version, or null,
-        // without waiting.
-        if (Interlocked.Exchange(ref checking, 1) == 1) return Available;
+        // A background caller arriving during a running check gets the last downloaded version,
+        // or null, without waiting. The menu, which asks for errors, waits its turn, so a fetch in
+        // progress is not reported as up to date.
+        while (Interlocked.Exchange(ref checking, 1) == 1)
+        {
+            if (error is null) return Available;
+            await Task.Delay(250).ConfigureAwait(false);
+        }
         try
         {
             var mgr = Manager();
