@@ -39,10 +39,10 @@ public class CoreTests
         Assert.Equal(ink.Strokes[0], back.Strokes[0]);
         var none = store.Find(plain.Id)!;
         Assert.Equal((null, null, null, (int?)null), (none.Image, none.Point, none.Field, none.Depth));
-        // The unknown entry is written back as it was read.
+        // The unknown entries are written back as they were read.
         Assert.Equal(File.ReadAllBytes(path), store.Encode());
         File.Delete(path);
-        // A bare file name saves beside the working folder.
+        // A bare file name saves in the working folder.
         var bare = $"marks-{Guid.NewGuid()}.json";
         new AnnotationStore(bare).Add(plain);
         Assert.True(File.Exists(bare));
