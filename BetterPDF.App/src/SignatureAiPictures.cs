@@ -18,7 +18,7 @@ using System.Windows.Media.Imaging;
 
 namespace BetterPDF.App;
 
-public static partial class SignatureAiPictures
+public static class SignatureAiPictures
 {
     public static string Key
     {
