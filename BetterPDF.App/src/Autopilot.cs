@@ -400,7 +400,7 @@ public static class Autopilot
         w.PageAction(PageAction.Favorite);
         say(Stars() == "2" && StarsOnDisk() == "2", $"pages: page 2 starred ({Stars()}, on disk {StarsOnDisk()})");
         tab.Thumbs.Click(0, PageSelection.Click.Plain);
-        tab.Thumbs.Click(1, PageSelection.Click.Shift);
+        tab.Thumbs.Click(1, PageSelection.Click.Extend);
         // Click takes zero-based indexes: 3 is page 4.
         tab.Thumbs.Click(3, PageSelection.Click.Toggle);
         say(Picked() == "1,2,4", $"pages: click 1, Shift-click 2, Ctrl-click 4 picks {Picked()}");
@@ -417,7 +417,7 @@ public static class Autopilot
         say(Picked() == "2,3,4", $"pages: Shift+Down twice from page 2 picks {Picked()}");
         // The 1, 2, 4 pick is set up again so Delete has three pages to take.
         tab.Thumbs.Click(0, PageSelection.Click.Plain);
-        tab.Thumbs.Click(1, PageSelection.Click.Shift);
+        tab.Thumbs.Click(1, PageSelection.Click.Extend);
         tab.Thumbs.Click(3, PageSelection.Click.Toggle);
         await Settled(w, 10000);
         Snap(w, Path.Combine(folder, "10-pages-picked.png"));
@@ -432,7 +432,7 @@ public static class Autopilot
         say(Orientation() == "PLPL" && Stars() == "2" && StarsOnDisk() == "2" && Picked() == "1,2,4",
             $"pages: one undo puts all three back, picked, with the star: {Reading()}");
         tab.Thumbs.Click(0, PageSelection.Click.Plain);
-        tab.Thumbs.Click(1, PageSelection.Click.Shift); // pages 1-2 carry the star again
+        tab.Thumbs.Click(1, PageSelection.Click.Extend); // pages 1-2 carry the star again
         // Pages 1 and 2, "PL" with the star on 2, go to the clipboard.
         Press(Key.C, ModifierKeys.Control);
         tab.Thumbs.Click(3, PageSelection.Click.Plain); // paste after page 4
@@ -446,7 +446,7 @@ public static class Autopilot
         Press(Key.Z, ModifierKeys.Control);
         say(Orientation() == "PLPL" && Stars() == "2", $"pages: undo takes both pasted pages away: {Reading()}");
         tab.Thumbs.Click(1, PageSelection.Click.Plain);
-        tab.Thumbs.Click(2, PageSelection.Click.Shift);
+        tab.Thumbs.Click(2, PageSelection.Click.Extend);
         // DropAt takes a zero-based slot: 4 is after the last page. Moving pages 2 and 3 ("LP")
         // there leaves P, L, L, P, so the starred page 2 becomes page 3.
         tab.Thumbs.DropAt(4); // the drag: pages 2-3, dragged together to the end
@@ -467,7 +467,7 @@ public static class Autopilot
 
         // LOCK both: locked pages refuse the destructive verbs until they are unlocked.
         tab.Thumbs.Click(0, PageSelection.Click.Plain);
-        tab.Thumbs.Click(1, PageSelection.Click.Shift);
+        tab.Thumbs.Click(1, PageSelection.Click.Extend);
         // The lock acts on the two picked pages.
         w.PageAction(PageAction.Lock);
         say(tab.Marks.Locked.Count == 2, $"pages: pages 1-2 locked ({tab.Marks.Locked.Count})");
@@ -481,7 +481,7 @@ public static class Autopilot
 
         // CUT and PASTE move the picked pages, marks and all.
         tab.Thumbs.Click(2, PageSelection.Click.Plain);
-        tab.Thumbs.Click(3, PageSelection.Click.Shift);
+        tab.Thumbs.Click(3, PageSelection.Click.Extend);
         // Cutting pages 3 and 4 ("PL") from "PLPL" leaves "PL".
         Press(Key.X, ModifierKeys.Control);
         say(Orientation() == "PL", $"pages: Ctrl+X cuts pages 3-4: {Reading()}");
@@ -498,7 +498,7 @@ public static class Autopilot
         // The export target is given up front, so the export writes to a known path.
         w.QuietExportPath = exported;
         tab.Thumbs.Click(1, PageSelection.Click.Plain);
-        tab.Thumbs.Click(2, PageSelection.Click.Shift);
+        tab.Thumbs.Click(2, PageSelection.Click.Extend);
         var done = w.PageAction(PageAction.Export);
         string? export = null;
         if (done && File.Exists(exported))
@@ -512,7 +512,7 @@ public static class Autopilot
 
         // MOVE the picked pages to the start, and close.
         tab.Thumbs.Click(1, PageSelection.Click.Plain);
-        tab.Thumbs.Click(2, PageSelection.Click.Shift);
+        tab.Thumbs.Click(2, PageSelection.Click.Extend);
         // Moving pages 2 and 3 ("LP") to index 0 gives "LPPL".
         w.Move(tab, w.PickedPages, 0);
         say(Orientation() == "LPPL", $"pages: Move to Start: {Reading()}");

@@ -49,7 +49,7 @@ public sealed class DocumentTab
         Thumbs.Show(doc, Marks);
     }
 
-    public void Close(bool keepUndo = false)
+    public void Close(bool keepHistory = false)
     {
         Indexing?.Cancel();
         // Read before Pages.Close, because Document reads through Pages; it is disposed only after
@@ -57,7 +57,7 @@ public sealed class DocumentTab
         var doc = Pages.Document;
         Thumbs.Close();
         Pages.Close();
-        if (!keepUndo) { Undo.Clear(); Redo.Clear(); }
+        if (!keepHistory) { Undo.Clear(); Redo.Clear(); }
         Pages.Marks = null;
         Marks = null;
         doc?.Dispose();

@@ -119,7 +119,7 @@ public sealed partial class MainWindow
         var (map, copies) = PageEdits.Duplicate(ps, total);
         // The markup on each source page is copied to its copy's number and added after the markup
         // carried by the map. The copies end up picked.
-        var added = ps.Zip(copies).SelectMany(x => PageEdits.Copies(t.Marks?.On(x.First) ?? [], x.Second, replace: true)).ToList();
+        var added = ps.Zip(copies).SelectMany(x => PageEdits.Copies(t.Marks?.On(x.First) ?? [], x.Second, fields: true)).ToList();
         return Rewrite(t, $"Duplicate {Pages_(ps.Count)}",
             (PdfDocument w) => w.ImportPages(w, ps, copies[0]) ? map : null,
             m => [.. m, .. added],
@@ -162,7 +162,7 @@ public sealed partial class MainWindow
         catch (IOException e) { Tell("The pages could not be copied.", e.Message); return false; }
         // Markup is numbered by its place in the copy: copying pages 4 and 9 numbers their markup
         // 0 and 1. Paste later adds its insert point to these numbers.
-        marks = ps.SelectMany((p, i) => PageEdits.Copies(t.Marks?.On(p) ?? [], i, replace: false)).ToList();
+        marks = ps.SelectMany((p, i) => PageEdits.Copies(t.Marks?.On(p) ?? [], i, fields: false)).ToList();
         var data = new DataObject();
         data.SetData("BetterPDF.Pages", new MemoryStream(ClipPages.Encode(pdf, marks)));   // what it was copied as, markup and all
         return OnClipboard(() => Clipboard.SetDataObject(data, copy: true));   // stays after the end of the program
@@ -334,9 +334,9 @@ public sealed partial class MainWindow
         string? sidecar = t.Marks?.Path;
         string? password = t.Password;
         string later = t == active ? findBox.Text : t.FindText;   // the search it had
-        // The document is closed so its file can be replaced. keepUndo keeps the undo and redo
+        // The document is closed so its file can be replaced. keepHistory keeps the undo and redo
         // lists.
-        t.Close(keepUndo: true);
+        t.Close(keepHistory: true);
         string? error = null;
         try
         {

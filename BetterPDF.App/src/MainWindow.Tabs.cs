@@ -67,7 +67,7 @@ public sealed partial class MainWindow
         string? password = t.Password, notes = t.Marks?.Path;
         string later = t == active ? findBox.Text : t.FindText;
         // Unlike an edit through Land, a rename does not keep the tab's undo and redo.
-        t.Close(keepUndo: false);
+        t.Close(keepHistory: false);
         string? error = null;
         try
         {
@@ -101,7 +101,7 @@ public sealed partial class MainWindow
     {
         int at = tabs.IndexOf(t);
         if (at < 0) return;
-        t.Close(keepUndo: false);
+        t.Close(keepHistory: false);
         if (tabs.Count == 1) { Select(t); return; }   // the last tab stays, emptied
         tabs.RemoveAt(at);
         view.Children.Remove(t.Pages);

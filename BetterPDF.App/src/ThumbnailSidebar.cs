@@ -109,9 +109,9 @@ public sealed class ThumbnailSidebar : Grid
         Selection.Clicked(page, kind);
         cells.Reveal(page);
         cells.InvalidateVisual();
-        // Only a plain click navigates the viewer; Add and Extend clicks change the selection
+        // Only a plain click navigates the viewer; Toggle and Extend clicks change the selection
         // alone.
-        if (kind == PageSelection.Click.Replace)
+        if (kind == PageSelection.Click.Plain)
         {
             PageClicked?.Invoke(page);
         }
@@ -544,7 +544,7 @@ public sealed class ThumbnailSidebar : Grid
                 // it first if it is not already part of the selection.
                 if (!Selection.Contains(page))
                 {
-                    owner.Clicked(page, PageSelection.Click.Replace);
+                    owner.Clicked(page, PageSelection.Click.Plain);
                 }
                 // If MenuFor is unset or returns null, a right-click only selects the page.
                 var menu = owner.MenuFor?.Invoke();
@@ -563,7 +563,7 @@ public sealed class ThumbnailSidebar : Grid
             int? deselect = null;
             if (keys.HasFlag(ModifierKeys.Control))
             {
-                owner.Clicked(page, PageSelection.Click.Add);
+                owner.Clicked(page, PageSelection.Click.Toggle);
             }
             else if (keys.HasFlag(ModifierKeys.Shift))
             {
@@ -577,7 +577,7 @@ public sealed class ThumbnailSidebar : Grid
             }
             else
             {
-                owner.Clicked(page, PageSelection.Click.Replace);
+                owner.Clicked(page, PageSelection.Click.Plain);
             }
             // The drag is armed only if the page ends up selected, so a modified click that leaves
             // it out arms nothing.
@@ -645,7 +645,7 @@ public sealed class ThumbnailSidebar : Grid
             }
             else if (current.Deselect is { } page)
             {
-                owner.Clicked(page, PageSelection.Click.Replace);
+                owner.Clicked(page, PageSelection.Click.Plain);
             }
         }
 

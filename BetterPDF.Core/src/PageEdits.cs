@@ -73,10 +73,10 @@ public static class PageEdits
 
     /// <summary>Fresh copies of the marks — new ids, every page number moved to
     /// the given page — for a duplicated page. Locks stay behind, and so do form
-    /// fields unless <paramref name="replace"/> is set.</summary>
+    /// fields unless <paramref name="fields"/> is set.</summary>
     public static IEnumerable<Annotation> Copies(IEnumerable<Annotation> marks, int to,
-                                                 bool replace = true) =>
-        marks.Where(a => a.Kind != MarkKind.Lock && (replace || a.Kind != MarkKind.Field))
+                                                 bool fields = true) =>
+        marks.Where(a => a.Kind != MarkKind.Lock && (fields || a.Kind != MarkKind.Field))
              .Select(a => { var b = a.Clone(); b.Id = Guid.NewGuid(); b.Page = to; return b; });
 
     /// <summary>A mark turned with its page by 90°: clockwise maps (x, y) to

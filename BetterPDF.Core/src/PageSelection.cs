@@ -14,7 +14,7 @@ namespace BetterPDF.Core;
 public sealed class PageSelection {
     /// <summary>What a click on a page row does — the click's modifier decides,
     /// and a keystroke moves via <see cref="Step"/> or <see cref="SelectAll"/>.</summary>
-    public enum Click { Plain, Toggle, Extend, Replace = Plain, Add = Toggle, Shift = Extend }
+    public enum Click { Plain, Toggle, Extend }
 
     /// <summary>The selected rows, shown-order indices.</summary>
     private HashSet<int> pages;

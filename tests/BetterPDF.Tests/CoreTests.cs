@@ -97,20 +97,20 @@ public class CoreTests
     }
 
     [Fact]
-    public void ClicksReplaceAddAndExtend()
+    public void ClicksPlainToggleAndExtend()
     {
         var s = new PageSelection(2);
-        s.Clicked(5, PageSelection.Click.Add);
+        s.Clicked(5, PageSelection.Click.Toggle);
         Assert.Equal([2, 5], s.Sorted);
-        s.Clicked(7, PageSelection.Click.Shift);
+        s.Clicked(7, PageSelection.Click.Extend);
         Assert.Equal([2, 5, 6, 7], s.Sorted);
         s.Clicked(3, PageSelection.Click.Extend);
         Assert.Equal([2, 3, 4, 5], s.Sorted);
         s.Clicked(3, PageSelection.Click.Toggle);
         Assert.Equal([2, 4, 5], s.Sorted);
-        s.Clicked(4, PageSelection.Click.Replace);
+        s.Clicked(4, PageSelection.Click.Plain);
         Assert.Equal([4], s.Sorted);
-        s.Clicked(4, PageSelection.Click.Add);
+        s.Clicked(4, PageSelection.Click.Toggle);
         Assert.Equal([4], s.Sorted);
         s.Clicked(1, PageSelection.Click.Plain);
         s.Clicked(3, PageSelection.Click.Extend);
@@ -118,15 +118,15 @@ public class CoreTests
     }
 
     [Fact]
-    public void CopiedMarksLeaveLocksAndFieldsUnlessReplacing()
+    public void CopiedMarksLeaveLocksAndFieldsUnlessAsked()
     {
         Annotation[] marks = [new() { Page = 1, Kind = MarkKind.Ink }, new() { Page = 1, Kind = MarkKind.Lock },
                               new() { Page = 1, Kind = MarkKind.Field, Field = 0 }];
-        var duplicate = PageEdits.Copies(marks, 4, replace: true).ToList();
+        var duplicate = PageEdits.Copies(marks, 4, fields: true).ToList();
         Assert.Equal([MarkKind.Ink, MarkKind.Field], duplicate.Select(a => a.Kind));
         Assert.All(duplicate, a => Assert.Equal(4, a.Page));
         Assert.DoesNotContain(duplicate, a => marks.Any(m => m.Id == a.Id));
-        Assert.Equal([MarkKind.Ink], PageEdits.Copies(marks, 4, replace: false).Select(a => a.Kind));
+        Assert.Equal([MarkKind.Ink], PageEdits.Copies(marks, 4, fields: false).Select(a => a.Kind));
         Assert.Equal(1, marks[0].Page);
     }
 }
