@@ -34,7 +34,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// Gives "Page" for 1 and "Pages" for any other count, for step names such as "Delete 3 Pages".
     /// </summary>
-    static string Pages_(int count) => count != 1 ? "Pages" : "Page";
+    static string PageOrPages(int count) => count != 1 ? "Pages" : "Page";
 
     /// <summary>A command of the Page menu, the thumbnails' menu and the keys: on the given pages
     /// (or the ones picked), as one undoable step.</summary>
@@ -91,7 +91,7 @@ public sealed partial class MainWindow
         // The page picked afterwards is the one now at the first deleted place, or the new last
         // page if that place no longer exists. Deleting [8, 9] of 10 picks 7; deleting [2, 5]
         // picks 2.
-        return Rewrite(t, $"{verb} {Pages_(ps.Count)}",
+        return Rewrite(t, $"{verb} {PageOrPages(ps.Count)}",
             (PdfDocument w) => { w.DeletePages(ps); return PageEdits.Delete(gone, total); },
             null, [Math.Min(ps[0], total - ps.Count - 1)]);
     }
@@ -120,7 +120,7 @@ public sealed partial class MainWindow
         // The markup on each source page is copied to its copy's number and added after the markup
         // carried by the map. The copies end up picked.
         var added = ps.Zip(copies).SelectMany(x => PageEdits.Copies(t.Marks?.On(x.First) ?? [], x.Second, fields: true)).ToList();
-        return Rewrite(t, $"Duplicate {Pages_(ps.Count)}",
+        return Rewrite(t, $"Duplicate {PageOrPages(ps.Count)}",
             (PdfDocument w) => w.ImportPages(w, ps, copies[0]) ? map : null,
             m => [.. m, .. added],
             copies);
@@ -135,7 +135,7 @@ public sealed partial class MainWindow
         if (order == null) return false;
         var now = PageEdits.Places(order);                   // where every page is, once the file is rewritten
         // The moved pages stay picked at their new numbers.
-        return Rewrite(t, $"Move {Pages_(ps.Count)}",
+        return Rewrite(t, $"Move {PageOrPages(ps.Count)}",
             (PdfDocument w) => w.Reorder(order) ? now : null,
             null, ps.Select(p => now[p]));
     }
@@ -208,7 +208,7 @@ public sealed partial class MainWindow
         catch (Exception e) when (e is PdfOpenException or PdfPasswordException) { Tell("These pages can’t be pasted.", e.Message); return false; }
         // the markup copied with the pages comes too, and lands where the pages do
         var moved = marks.Select(a => { var c = a.Clone(); c.Id = Guid.NewGuid(); c.Page = at + a.Page; return c; }).ToList();
-        return Rewrite(t, $"Paste {Pages_(arriving)}",
+        return Rewrite(t, $"Paste {PageOrPages(arriving)}",
             (PdfDocument w) =>
             {
                 int from = at;
@@ -267,7 +267,7 @@ public sealed partial class MainWindow
         string label = kind == MarkKind.Favorite ? (on ? "Favorite" : "Unfavorite") : (on ? "Lock" : "Unlock");
         // The step holds no PDF bytes, so undoing it puts back only the markup. It is recorded
         // before the store changes, so before is the state the step restores.
-        Remember(t, new PageStep($"{label} {Pages_(ps.Count)}", null, before, PickedPages));
+        Remember(t, new PageStep($"{label} {PageOrPages(ps.Count)}", null, before, PickedPages));
         store.ReplaceAll(after);
         return true;
     }

@@ -103,7 +103,7 @@ public static class SignatureAiPictures
                 if (part.TryGetProperty("inlineData", out JsonElement inline))
                     return Convert.FromBase64String(inline.GetProperty("data").GetString() ?? "");
         }
-        catch (Exception clue) when (clue is JsonException or KeyNotFoundException
+        catch (Exception e) when (e is JsonException or KeyNotFoundException
             or InvalidOperationException or IndexOutOfRangeException or FormatException) { }
         return null;
     }
@@ -184,8 +184,8 @@ public static class SignatureAiPictures
                 // Fits each name within 75% of a cell's width and 50% of its height, then centres
                 // it. An 800x200 name gets min(316/800, 212/200) = 0.395.
                 double scale = Math.Min(cx * 0.75 / typed.PixelWidth, cy * 0.5 / typed.PixelHeight);
-                double w = (typed.PixelWidth * scale), z = typed.PixelHeight * scale;
-                dc.DrawImage(typed, new(cell % 3 * cx + (cx - w) / 2, cell / 3 * cy + (cy - z) / 2, w, z));
+                double w = typed.PixelWidth * scale, h = typed.PixelHeight * scale;
+                dc.DrawImage(typed, new(cell % 3 * cx + (cx - w) / 2, cell / 3 * cy + (cy - h) / 2, w, h));
             }
         });
         bitmap.Freeze();

@@ -17,10 +17,9 @@ public sealed class PageLayout {
     public int Columns { get; }
 
     public PageLayout(IReadOnlyList<Size> sizes, int columns = 1, double gap = 12, double margin = 12) {
-        int columns1 = Math.Max(1, columns);
-        Columns = columns1;
+        Columns = Math.Max(1, columns);
         var rows = new List<Size[]>();
-        for (int i = 0; i < sizes.Count; i += columns1) rows.Add(sizes.Skip(i).Take(Math.Min(sizes.Count, i + columns1) - i).ToArray());
+        for (int i = 0; i < sizes.Count; i += Columns) rows.Add(sizes.Skip(i).Take(Math.Min(sizes.Count, i + Columns) - i).ToArray());
         // Row width is the sum of the page widths plus one gap between each pair of neighbours, so
         // two 300-wide pages with gap 12 give 612.
         var widths = rows.Select(r => r.Sum(s => s.Width) + (r.Length - 1) * gap).ToArray();

@@ -114,7 +114,7 @@ public static class Signatures
             var seen = new int[256];
             for (var i = 0; i < w * h * 4; i += 4) seen[Lum(px, i)]++;
             var above = 0;
-            // page is the level at which the brightest quarter of pixels is reached; floor0 keeps
+            // page is the level at which the brightest quarter of pixels is reached; floor keeps
             // it at least 60.
             var page = 255;
             for (var v = 255; v >= 0; v--)
@@ -122,13 +122,13 @@ public static class Signatures
                 above += seen[v];
                 if (above * 4 >= w * h) { page = v; break; }
             }
-            var floor0 = Math.Max(60f, page);
+            var floor = Math.Max(60f, page);
             // Tiles are at least 16 pixels square and grow with the shorter side; the counts round
             // up, so the edge tiles cover the remainder.
             var cells = Math.Max(16, Math.Min(w, h) / 24);
             var (cx, cy) = ((w + cells - 1) / cells, (h + cells - 1) / cells);
             var ground = new float[cx * cy];
-            Array.Fill(ground, floor0);
+            Array.Fill(ground, floor);
             var hist = new int[256];
             for (var gy = 0; gy < cy; gy++) for (var gx = 0; gx < cx; gx++)
             {
@@ -142,11 +142,11 @@ public static class Signatures
                     hist[Lum(px, (i * w + j) * 4)]++;
                     n++;
                 }
-                var seen2 = 0;
+                var tileAbove = 0;
                 for (var v = 255; v >= 0; v--)
                 {
-                    seen2 += hist[v];
-                    if (seen2 * 5 >= n) { ground[gy * cx + gx] = v; break; }
+                    tileAbove += hist[v];
+                    if (tileAbove * 5 >= n) { ground[gy * cx + gx] = v; break; }
                 }
             }
             // Each tile's paper level is the brightest of it and its neighbours, and never below
@@ -157,7 +157,7 @@ public static class Signatures
                 var b = ground[gy * cx + gx];
                 for (var dy = -1; dy <= 1; dy++) for (var dx = -1; dx <= 1; dx++)
                     if (gx + dx >= 0 && gx + dx < cx && gy + dy >= 0 && gy + dy < cy) b = Math.Max(b, ground[(gy + dy) * cx + gx + dx]);
-                lit[gy * cx + gx] = Math.Max(b, floor0 * 0.55f);
+                lit[gy * cx + gx] = Math.Max(b, floor * 0.55f);
             }
             for (var i = 0; i < h; i++)
             for (var j = 0; j < w; j++)
