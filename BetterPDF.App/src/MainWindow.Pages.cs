@@ -164,7 +164,7 @@ public sealed partial class MainWindow
         // 0 and 1. Paste later adds its insert point to these numbers.
         marks = ps.SelectMany((p, i) => PageEdits.Copies(t.Marks?.On(p) ?? [], i, fields: false)).ToList();
         var data = new DataObject();
-        data.SetData("BetterPDF.Pages", new MemoryStream(ClipPages.Encode(pdf, marks)));   // what it was copied as, markup and all
+        data.SetData(ClipPages.Format, new MemoryStream(ClipPages.Encode(pdf, marks)));   // what it was copied as, markup and all
         return OnClipboard(() => Clipboard.SetDataObject(data, copy: true));   // stays after the end of the program
     }
 
@@ -194,7 +194,7 @@ public sealed partial class MainWindow
         OnClipboard(() => data = Clipboard.GetDataObject());
         // Pages copied by this program come first, with their markup. Failing that, PDF files
         // copied as files are used, each read whole.
-        if (data?.GetData("BetterPDF.Pages") is MemoryStream s && ClipPages.Decode(s.ToArray()) is var (pdf, copied))
+        if (data?.GetData(ClipPages.Format) is MemoryStream s && ClipPages.Decode(s.ToArray()) is var (pdf, copied))
         { parts.Add(pdf); marks = copied; }
         else if (data?.GetData(DataFormats.FileDrop) is string[] files)
             foreach (var f in files.Where(f => f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)))

@@ -84,7 +84,7 @@ public sealed partial class MainWindow
             return Refuse(e.Message);
         }
         // The markup file follows its document, unless one is already there under the new name.
-        var notesAt = Path.Combine(Storage.Annotations, Signatures.MarksName(doc.FileIdentifier(), doc.PageCount, landing) + ".json");
+        var notesAt = DocumentTab.MarksPath(doc, landing);
         if (notes != null && notesAt != notes && File.Exists(notes) && !File.Exists(notesAt)) File.Move(notes, notesAt);
         t.Show(doc, landing, password);
         t.FindText = later;

@@ -59,7 +59,7 @@ public sealed class PageView : FrameworkElement
     /// Starts with no pages and one column; Show keeps whatever column count the current layout
     /// has.
     /// </summary>
-    public PageLayout Layout { get; private set; } = new([], 1, 12, 12);
+    public PageLayout Layout { get; private set; } = new([], 1, Gap, PageMargin);
 
     /// <summary>
     /// Cost is charged per tile in Arrived at 4 bytes a pixel, so a full 1024 by 1024 tile costs 4
