@@ -25,10 +25,11 @@ using Size = BetterPDF.Core.Size;
 namespace BetterPDF.App;
 
 /// <summary>
-/// Keeps pages live while motion completes blur to sharp roughly 140 ms after the last change.
-/// Missing tiles immediately yield a version-keyed whole-page preview while the worker decodes
-/// calm only the visible or cheaply anticipated one. Zoom is bitmap scaling, while sharpening
-/// quantizes to Dpi*Zoom so accessibility text scaling never changes PDF output dimensions.
+/// Keeps pages on screen while they move, and turns them from blurred to sharp about 140 ms after
+/// the last change. A missing tile shows the page's whole-page preview at once, and the worker
+/// renders only the visible tiles and the previews of the pages just beyond them. Zoom scales
+/// bitmaps; sharp tiles are rendered at Dpi*Zoom, quantized, so text scaling for accessibility
+/// never changes the size of what PDFium renders.
 /// </summary>
 public sealed class PageView : FrameworkElement
 {
@@ -415,7 +416,7 @@ public sealed class PageView : FrameworkElement
         var jobs = new List<RenderWorker.Job>();
         IntRange vis = Layout.Pages(visible);
         // Whole-page previews for the visible pages come first; sharp tiles follow, nearest the centre first.
-        foreach (int p in vis.All()) Preview(p, ref jobs);
+        foreach (int p in vis.All()) Preview(p, jobs);
 
         // Sharp tiles wait until the zoom has settled; cached tiles are skipped.
         if (!settle.IsEnabled)
@@ -441,8 +442,8 @@ public sealed class PageView : FrameworkElement
         // sides nearest first; Preview drops indexes out of range.
         for (int s = 1; s <= 3; s++)
         {
-            Preview(vis.Start - s, ref jobs);
-            Preview(vis.End - 1 + s, ref jobs);
+            Preview(vis.Start - s, jobs);
+            Preview(vis.End - 1 + s, jobs);
         }
         worker.Want(jobs);
     }
@@ -731,7 +732,7 @@ public sealed class PageView : FrameworkElement
         ViewChanged?.Invoke();
     }
 
-    private void Preview(int p, ref List<RenderWorker.Job> jobs)
+    private void Preview(int p, List<RenderWorker.Job> jobs)
     {
         if (p < 0 || p >= Layout.Frames.Count || previews.ContainsKey(p))
             return;

@@ -112,16 +112,27 @@ public static class SignatureAiPictures
     /// OnLoad reads the whole stream at once, and freezing lets the frame be used from other
     /// threads. Unreadable data gives null.
     /// </summary>
-    internal static BitmapSource Decode(byte[] data) { try { BitmapFrame frame =
-        BitmapFrame.Create(new MemoryStream(data),
-            BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad); frame.Freeze();
-        return frame; } catch (Exception ex) when (ex is NotSupportedException or FileFormatException or ArgumentException) { return null; } }
+    internal static BitmapSource Decode(byte[] data)
+    {
+        try
+        {
+            BitmapFrame frame = BitmapFrame.Create(new MemoryStream(data),
+                BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad);
+            frame.Freeze();
+            return frame;
+        }
+        catch (Exception ex) when (ex is NotSupportedException or FileFormatException or ArgumentException) { return null; }
+    }
+
     /// <summary>
     /// Keeps the 60 newest files by write time and skips any file whose delete throws IOException.
     /// </summary>
-    private static void Prune() { foreach (FileInfo old in new DirectoryInfo(Dir).GetFiles()
-        .OrderByDescending(file => file.LastWriteTimeUtc).Skip(60))
-        try { old.Delete(); } catch (IOException) { } }
+    private static void Prune()
+    {
+        foreach (FileInfo old in new DirectoryInfo(Dir).GetFiles()
+            .OrderByDescending(file => file.LastWriteTimeUtc).Skip(60))
+            try { old.Delete(); } catch (IOException) { }
+    }
 
     public static List<BitmapSource> Cut(BitmapSource sheet)
     {

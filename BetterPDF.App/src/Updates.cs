@@ -358,8 +358,8 @@ public static class Updates
             // Failure reads as zero idle, so nothing installs. After a wrap, e.g. TickCount 5 and
             // dwTime 4294967291, (int)dwTime is -5 and the result is 10 ms.
             if (!GetLastInputInfo(ref info)) return TimeSpan.Zero; // worst case
-                                                                   // Tick counts wrap at 49.7 days; the difference
-                                                                   // in unsigned arithmetic does the right thing.
+            // Tick counts wrap at 49.7 days; the difference in unsigned arithmetic does the right
+            // thing.
             return TimeSpan.FromMilliseconds((uint)(Environment.TickCount - (int)info.dwTime));
         }
     }
