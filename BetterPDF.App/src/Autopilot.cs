@@ -187,12 +187,12 @@ public static class Autopilot
             var tab2 = w.Tabs[1];
             // The new name keeps the original file's extension, so a .pdf file becomes "renamed in
             // place.pdf" next to the copy.
-            var typed = w.Rename(tab2, "renamed in place");
+            var renamed = w.Rename(tab2, "renamed in place");
             await Settled(w, 10000);
             var after = Path.Combine(folder, "renamed in place" + Path.GetExtension(file));
             // A single rename must move the path, create the new file, remove the old one, retitle
             // the tab, keep the document loaded and keep the tab in front.
-            Step(typed && tab2.Path == after && File.Exists(after) && !File.Exists(second)
+            Step(renamed && tab2.Path == after && File.Exists(after) && !File.Exists(second)
                  && tab2.Title == Path.GetFileName(after) && tab2.Document is not null && w.ActiveTab == tab2,
                  $"renaming a tab renames its file (\"{tab2.Title}\", on disk {File.Exists(after)}, old name gone {!File.Exists(second)})");
             Snap(w, Path.Combine(folder, "5-renamed.png"));

@@ -167,7 +167,7 @@ public static class SignatureAiPictures
             // Cell rows are not next to each other in the sheet buffer, so they are copied one row
             // at a time.
             for (int y = 0; y < cell.Height; y++) Buffer.BlockCopy(pixels, ((cell.Y + y) * w + cell.X) * 4, box, y * cell.Width * 4, cell.Width * 4);
-            (byte[] argb, int tw, int th)? picture = Core.Signatures.Extract(box, cell.Width, cell.Height);
+            var picture = Core.Signatures.Extract(box, cell.Width, cell.Height);
             // A null is added when nothing is extracted, so each list entry keeps its cell's
             // position.
             cells.Add(picture is (var p, var pw, var ph) ? SignatureImages.FromPixels(p, pw, ph) : null);
