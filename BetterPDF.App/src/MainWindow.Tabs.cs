@@ -4,7 +4,6 @@
  * Rename, which cleans up the name, closes the document, moves the file and its markup file, and
  * reopens the tab at its old zoom and place. CloseTab removes a tab but always leaves one.
  */
-using BetterPDF.Core;
 using BetterPDF.Engine;
 using Microsoft.Win32;
 using System.IO;
